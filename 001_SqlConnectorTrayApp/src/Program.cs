@@ -1,8 +1,9 @@
 /*
- * Starts the settings window for one service instance and lets only one copy run per instance. The
- * optional --instance argument picks the mutex name, the service name, the config set and the
- * window title, and falls back to the defaults when it is absent. Holding the mutex for the
- * window's lifetime makes a second launch for the same instance return at once.
+ * Starts the settings window, or with --tray the tray icon, for one service instance and lets only
+ * one copy run per instance. The optional --instance argument picks the mutex name, the service
+ * name, the config set and the window title, and falls back to the defaults when it is absent.
+ * Holding the mutex for the program's lifetime makes a second launch for the same instance return
+ * at once.
  */
 using System.Windows.Forms;
 
@@ -32,7 +33,13 @@ class Program
         {
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+
+            // --tray runs the tray icon instead of the settings window, under the same mutex.
+            if (args.Any(a => a.Equals("--tray", StringComparison.OrdinalIgnoreCase)))
+            {
+                Application.Run(new TrayApplicationContext(instanceName));
+                return;
+            }
 
             var svcName = string.IsNullOrWhiteSpace(instanceName)
                 ? "SqlConnectorService"

@@ -282,8 +282,7 @@ public class SettingsForm : Form
         grpConn = new GroupBox { Text = "Database Connection / Connexion base de données",
             Location = new Point(12, 12), Size = new Size(516, 90) };
         lblConn = new Label { Text = "ODBC Connection String:", Location = new Point(10, 22), AutoSize = true };
-        txtConnection = new TextBox { Location = new Point(10, 44), Size = new Size(390, 23),
-            PlaceholderText = "DSN=MYDB;UID=user;PWD=pass;ROLE=role" };
+        txtConnection = new TextBox { Location = new Point(10, 44), Size = new Size(390, 23) };
         btnTest = new Button { Text = "Test Connection", Location = new Point(408, 43), Size = new Size(98, 25) };
         btnTest.Click += btnTest_Click;
         grpConn.Controls.AddRange(new Control[] { lblConn, txtConnection, btnTest });
@@ -305,8 +304,7 @@ public class SettingsForm : Form
         grpService = new GroupBox { Text = "Windows Service / VPS Connection",
             Location = new Point(12, 236), Size = new Size(516, 200) };
         lblVpsUrl   = new Label { Text = "VPS WebSocket URL:", Location = new Point(10, 22), AutoSize = true };
-        txtVpsUrl   = new TextBox { Location = new Point(10, 44), Size = new Size(496, 23),
-            PlaceholderText = "wss://dbconnector.vendor.example/ws" };
+        txtVpsUrl   = new TextBox { Location = new Point(10, 44), Size = new Size(496, 23) };
         lblClientId = new Label { Text = "Client ID (X-Client-ID header) — auto-generated, read-only:",
             Location = new Point(10, 78), AutoSize = true };
         txtClientId = new TextBox { Location = new Point(10, 98), Size = new Size(400, 23),
