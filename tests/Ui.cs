@@ -1,7 +1,7 @@
 /*
- * Test helpers. Each test runs on its own STA thread, as the program's UI thread, under its own
- * instance name, with the service stand-in's folder in the temp folder. A WinForms timer answers
- * every message box that opens and records its caption and text.
+ * Test helpers. The tests run one after another on one STA thread, as the program's UI thread,
+ * each under its own instance name, with the service stand-in's folder in the temp folder. A
+ * WinForms timer answers every message box that opens and records its caption and text.
  */
 using System.Collections.Concurrent;
 using System.Reflection;
@@ -20,8 +20,8 @@ static class Ui
     public static List<string> Boxes = new();
     public static DialogResult Reply = DialogResult.OK;
 
-    // One UI thread serves every test, as in the program: under Mono, Application.Exit ends the
-    // message loop of the thread that first used WinForms.
+    // One thread serves every test: under Mono, Application.Exit ends the message loop of the
+    // thread that first used WinForms.
     static readonly BlockingCollection<Action> Work = new();
 
     static Ui()
