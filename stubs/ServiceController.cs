@@ -33,7 +33,7 @@ public class ServiceController : IDisposable
 
     private void Write(ServiceControllerStatus status)
     {
-        _ = Status;
+        _ = Status;   // a service that is not installed throws here, as on Windows
         if (new FileInfo(_path).IsReadOnly)
             throw new UnauthorizedAccessException($"Access to service {Path.GetFileName(_path)} is denied.");
         File.WriteAllText(_path, status.ToString());
