@@ -7,7 +7,7 @@ namespace SqlConnector.Tests;
 public class SharedTests
 {
     [Fact]
-    public void Config_is_saved_and_loaded_per_instance_and_a_bad_file_gives_a_new_default() => Ui.Run(name =>
+    public void Config_is_saved_and_loaded_per_instance_and_a_bad_file_gives_a_default_and_is_kept() => Ui.Run(name =>
     {
         var manager = new ConfigManager(name);
         var config = manager.Load();
@@ -19,9 +19,8 @@ public class SharedTests
         Directory.Delete(new ConfigManager(name + "B").AppDataPath, true);
 
         File.WriteAllText(Path.Combine(manager.AppDataPath, "config.json"), "{ not json");
-        var fresh = manager.Load();
-        Assert.NotEqual(config.ClientId, fresh.ClientId);
-        Assert.Equal(fresh.ApiKey, manager.Load().ApiKey);
+        Assert.NotEqual(config.ClientId, manager.Load().ClientId);
+        Assert.Equal("{ not json", File.ReadAllText(Path.Combine(manager.AppDataPath, "config.json")));
     });
 
     [Fact]

@@ -36,7 +36,7 @@ namespace SqlConnector.Shared
             }
             catch
             {
-                return CreateDefault();
+                return new AppConfig();
             }
         }
 
